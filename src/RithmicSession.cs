@@ -66,6 +66,7 @@ namespace IxtaLio
         private string _ihCnnctPt;
 
         private System.Threading.Timer _execReplayTimer;
+        private const int EXEC_REPLAY_INTERVAL_MS = 60_000;
 
         private const int REPLAY_REPLY_WAIT_MS = 2500;
 
@@ -493,10 +494,11 @@ namespace IxtaLio
                 _emit("status", new { phase = "repository-login", endpoint = _repoCnnctPt });
                 // The repository login runs only to check credentials and agreements. It is logged
                 // out again whatever the outcome, before the plant login.
+                _rc.RepositoryStatus = LoginPhase.InProgress;
                 _engine.loginRepository((RCallbacks)_rc, string.Empty, p.Username, p.Password, _repoCnnctPt);
 
                 // Waits only while the status is InProgress. A status that never leaves
-                // NotLoggedIn also runs into this timeout.
+                // InProgress runs into this timeout.
                 if (!WaitFor(() => _rc.RepositoryStatus != LoginPhase.InProgress, 30_000))
                     throw new TimeoutException("repository login timed out");
                 if (_rc.RepositoryStatus == LoginPhase.Failed)
@@ -652,6 +654,7 @@ namespace IxtaLio
             // snapshot under the lock and then returns once the engine is gone.
             StopPnlRefreshTimer();
             StopPnlStatsTimer();
+            try { _execReplayTimer?.Dispose(); _execReplayTimer = null; } catch { }
             lock (_lock)
             {
                 if (_engine == null) return new { ok = true, alreadyDisconnected = true };
@@ -948,6 +951,7 @@ namespace IxtaLio
 
             // Dispose any prior periodic re-pull timer.
             try { _execReplayTimer?.Dispose(); _execReplayTimer = null; } catch { }
+            _execReplayTimer = new System.Threading.Timer(_ => RepullExecutionsForOpenPositions(), null, EXEC_REPLAY_INTERVAL_MS, EXEC_REPLAY_INTERVAL_MS);
             var subscribedAcctIds = new HashSet<string>();
             foreach (var kvp in _rc.AccountsRapi) {
                 var info = kvp.Value;
@@ -1568,7 +1572,7 @@ namespace IxtaLio
                     } catch (Exception e) {
                         _emit("warn", new { message = "replayOpenOrders failed", accountId, detail = e.Message, elapsedMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - t0 });
                         Console.Error.WriteLine($"[ORDDIAG] replay worker FAILED acct={accountId} : " + DescribeEx(e));
-                    } finally { _orderReplayInFlight.TryRemove(accountId, out _); try { _replaySerial.Release(); } catch { } }
+                    } finally { _orderReplayInFlight.TryRemove(accountId, out long _); try { _replaySerial.Release(); } catch { } }
                 });
                 return new { ok = true, accountId, queued = true };
             }
