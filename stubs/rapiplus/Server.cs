@@ -103,11 +103,16 @@ namespace com.omnesys.rapi
             return r;
         }
 
+        private static void ToOrderSubscribers(string accountId, Action<RCallbacks> call)
+        {
+            foreach (var e in Engines.Where(e => e.OrderAccounts.Contains(accountId))) e.Post(call);
+        }
+
         /// <summary>Sends a snapshot of the order, as a T, to every engine subscribed to its account.</summary>
         private static void Report<T>(LineInfo o, Action<RCallbacks, T> call) where T : new()
         {
             var r = Copy<T>(o);
-            foreach (var e in Engines.Where(e => e.OrderAccounts.Contains(o.Account.AccountId))) e.Post(cb => call(cb, r));
+            ToOrderSubscribers(o.Account.AccountId, cb => call(cb, r));
         }
 
         private static void Finish(LineInfo o, string reason)
@@ -169,7 +174,7 @@ namespace com.omnesys.rapi
             fill.Commission = qty * (acct?.CommissionPerContract ?? 0);
             fill.Fees = qty * (acct?.FeesPerContract ?? 0);
             Fills.Add(fill);
-            foreach (var e in Engines.Where(e => e.OrderAccounts.Contains(o.Account.AccountId))) e.Post(cb => cb.FillReport(fill));
+            ToOrderSubscribers(o.Account.AccountId, cb => cb.FillReport(fill));
             Report<LineInfo>(o, (cb, r) => cb.LineUpdate(r));
             var rows = PnlRows(o.Account).Where(r => r.Symbol == null || r.Symbol == o.Symbol).ToList();
             foreach (var e in Engines.Where(e => e.PnlAccounts.Contains(o.Account.AccountId)))

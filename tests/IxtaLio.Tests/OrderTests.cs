@@ -99,7 +99,7 @@ namespace IxtaLio.Tests
             b.Result("placeOrder", Order(sid, "MKT", "sell", symbol: "NQZ6"));
             b.Event("fill", skip: 1);
             b.Result("exitPosition", new { sessionId = sid, accountId = "DEMO-1" });
-            var flat = b.Event("fill", skip: 3);
+            b.Event("fill", skip: 3);
             Assert.Equal(new[] { ("ESZ6", "S", 2L), ("NQZ6", "B", 1L) },
                 b.Events("fill").Skip(2).Select(f => ((string)f["symbol"], (string)f["buySell"], (long)f["fillSize"])).OrderBy(f => f.Item1));
             var account = b.Event("pnl", d => d["symbol"] == null && (string)d["source"] == "update" && (long)d["position"] == 0 && (long)d["sellQty"] == 3);
