@@ -1649,9 +1649,10 @@ namespace IxtaLio
             public readonly List<AccountInfoDto> Accounts = new List<AccountInfoDto>();
             /// <summary>
             /// The RAPI account objects are keyed by account id. They are replaced on every
-            /// AccountList callback and used for all order and PnL calls.
+            /// AccountList callback and used for all order and PnL calls. The refresh timers
+            /// enumerate it while that callback rebuilds it, hence the concurrent dictionary.
             /// </summary>
-            public readonly Dictionary<string, AccountInfo> AccountsRapi = new Dictionary<string, AccountInfo>();
+            public readonly ConcurrentDictionary<string, AccountInfo> AccountsRapi = new ConcurrentDictionary<string, AccountInfo>();
             /// <summary>Trade routes keyed "fcm|ib|exchange".</summary>
             public readonly Dictionary<string, string> TradeRoutes = new Dictionary<string, string>();
             /// <summary>
