@@ -643,7 +643,7 @@ namespace IxtaLio
             return new
             {
                 loggedIn = true,
-                plantsLoggedIn = new[] { "MD", "TS" },
+                plantsLoggedIn = new[] { _rc.LoggedIntoMd ? "MD" : null, _rc.LoggedIntoTs ? "TS" : null }.Where(s => s != null).ToArray(),
                 accounts = Accounts,
             };
         }
