@@ -1675,6 +1675,11 @@ namespace IxtaLio
             public readonly Dictionary<string, double> CommissionByAccount = new Dictionary<string, double>();
             public readonly Dictionary<string, double> FeesByAccount = new Dictionary<string, double>();
             /// <summary>
+            /// Fills and replayed rows whose fees are already in the totals, keyed by account, order
+            /// number, time, size and price. Replays repeat rows, and each counts only once.
+            /// </summary>
+            private readonly ConcurrentDictionary<string, bool> _feesCounted = new ConcurrentDictionary<string, bool>();
+            /// <summary>
             /// Keys are reply kind plus account id, so each pair is dumped once per session.
             /// </summary>
             private readonly ConcurrentDictionary<string, bool> _dumpedReplayRaw = new ConcurrentDictionary<string, bool>();
@@ -2437,14 +2442,15 @@ namespace IxtaLio
                 double feesTotal = 0d;
                 if (!string.IsNullOrEmpty(accountId))
                 {
-                    if (commission.HasValue)
+                    bool firstSight = FirstFeeSight(accountId, report);
+                    if (firstSight && commission.HasValue)
                     {
                         // Totals are kept per account for the life of this callbacks object.
                         // Disconnect drops the object, so every connect starts from zero.
                         if (!CommissionByAccount.ContainsKey(accountId)) CommissionByAccount[accountId] = 0d;
                         CommissionByAccount[accountId] += commission.Value;
                     }
-                    if (fees.HasValue)
+                    if (firstSight && fees.HasValue)
                     {
                         if (!FeesByAccount.ContainsKey(accountId)) FeesByAccount[accountId] = 0d;
                         FeesByAccount[accountId] += fees.Value;
@@ -2715,7 +2721,7 @@ namespace IxtaLio
                     {
                         count++;
                         // Each replayed execution adds its commission and fees to the session
-                        // totals and also emits a fill event.
+                        // totals the first time it is seen, and emits a fill event every time.
                         AccumulateFeesFromObject(item);
                         if (!dumpedItem)
                         {
@@ -3084,7 +3090,7 @@ namespace IxtaLio
 
             /// <summary>
             /// Looks for the account on a nested Account object first, then on a direct AccountId.
-            /// Rows with neither add nothing.
+            /// Rows with neither, and rows already counted, add nothing.
             /// </summary>
             private void AccumulateFeesFromObject(object item)
             {
@@ -3106,7 +3112,7 @@ namespace IxtaLio
                         var idProp = item.GetType().GetProperty("AccountId");
                         if (idProp != null) accountId = idProp.GetValue(item) as string;
                     }
-                    if (string.IsNullOrEmpty(accountId)) return;
+                    if (string.IsNullOrEmpty(accountId) || !FirstFeeSight(accountId, item)) return;
                     double? commission = ReadDoublePropByName(item, "Commission", "CommissionAmount", "CommissionTotal");
                     double? fees = ReadDoublePropByName(item, "Fees", "FeesAmount", "FeesTotal", "ExchangeFees", "RegulatoryFees", "ExchFee", "NFAFees", "ClearingFees");
                     if (commission.HasValue)
@@ -3122,6 +3128,15 @@ namespace IxtaLio
                 } catch (Exception e) {
                     _emit("warn", new { message = "AccumulateFeesFromObject failed: " + e.Message });
                 }
+            }
+
+            /// <summary>True the first time a fill or replayed row is seen on this session.</summary>
+            private bool FirstFeeSight(string accountId, object row)
+            {
+                string key = accountId;
+                foreach (var name in new[] { "OrderNum", "Ssboe", "Usecs", "FillSize", "FillPrice" })
+                    key += "|" + Unwrap(row.GetType().GetProperty(name)?.GetValue(row));
+                return _feesCounted.TryAdd(key, true);
             }
 
             private void DumpObjectPropsOnce(object sample, string typeLabel)

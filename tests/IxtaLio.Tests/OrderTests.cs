@@ -170,13 +170,16 @@ namespace IxtaLio.Tests
             b.Event("fill");
             b.Result("disconnect", new { sessionId = first });
 
-            b.Connect();
+            var second = b.Connect();
             var exec = b.Event("execReplay");
             Assert.Equal(new[] { 6001.5, 2 }, new[] { (double)exec["price"], (double)exec["qty"] });
             Assert.Equal(1.7, (double)b.Event("fill", d => (string)d["source"] == "ExecutionReplay")["commission"]);
             b.Event("pnl", d => d["symbol"] == null && (long?)d["position"] == 2);
             Assert.Equal("DEMO-1", (string)b.Event("status", d => (string)d["phase"] == "exec-repull-TICK", 70_000)["phantomAccounts"]);
             b.Event("execReplay", skip: 1);
+            // The replayed fill counts once in the fee totals, however often it is replayed.
+            b.Result("placeOrder", Order(second, "MKT"));
+            Assert.Equal(2.55, (double)b.Event("fill", d => d["source"] == null, skip: 1)["commissionTotal"], 6);
         }
     }
 }
