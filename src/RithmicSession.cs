@@ -495,7 +495,7 @@ namespace IxtaLio
                 // The repository login runs only to check credentials and agreements. It is logged
                 // out again whatever the outcome, before the plant login.
                 _rc.RepositoryStatus = LoginPhase.InProgress;
-                _engine.loginRepository((RCallbacks)_rc, string.Empty, p.Username, p.Password, _repoCnnctPt);
+                _engine.loginRepository(_rc, string.Empty, p.Username, p.Password, _repoCnnctPt);
 
                 // Waits only while the status is InProgress. A status that never leaves
                 // InProgress runs into this timeout.
@@ -545,7 +545,7 @@ namespace IxtaLio
                 pluginMode = p.PluginMode,
             });
             _engine.login(
-                (RCallbacks)_rc,
+                _rc,
                 string.Empty,            // appVersion
                 p.Username,
                 p.Password,
