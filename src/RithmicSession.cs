@@ -850,9 +850,9 @@ namespace IxtaLio
                 var overridden = new List<string>();
                 var unoverridden = new List<string>();
                 foreach (var m in methods) {
-                    var pinfo = ourT.GetMethod(m.Name, m.GetParameters().Select(p => p.ParameterType).ToArray());
+                    var ours = ourT.GetMethod(m.Name, m.GetParameters().Select(p => p.ParameterType).ToArray());
                     var sig = m.Name + "(" + string.Join(",", m.GetParameters().Select(p => p.ParameterType.Name)) + ")";
-                    if (pinfo != null && pinfo.DeclaringType == ourT) overridden.Add(sig);
+                    if (ours != null && ours.DeclaringType == ourT) overridden.Add(sig);
                     else unoverridden.Add(sig);
                 }
                 _emit("debug", new {
@@ -952,14 +952,14 @@ namespace IxtaLio
             // Dispose any prior periodic re-pull timer.
             try { _execReplayTimer?.Dispose(); _execReplayTimer = null; } catch { }
             _execReplayTimer = new System.Threading.Timer(_ => RepullExecutionsForOpenPositions(), null, EXEC_REPLAY_INTERVAL_MS, EXEC_REPLAY_INTERVAL_MS);
-            var subscribedAcctIds = new HashSet<string>();
+            var subscribedFcmIbPairs = new HashSet<string>();
             foreach (var kvp in _rc.AccountsRapi) {
                 var info = kvp.Value;
                 if (info == null) continue;
                 var key = info.FcmId + "|" + info.IbId;
                 // Trade routes are subscribed once per FCM/IB pair, not once per account. Example:
                 // three accounts under one FCM/IB give a single call.
-                if (subscribedAcctIds.Add(key)) {
+                if (subscribedFcmIbPairs.Add(key)) {
                     try { _engine.subscribeTradeRoute(info.FcmId, info.IbId, "PTR-Tracker"); }
                     catch (Exception e) { _emit("warn", new { message = "subscribeTradeRoute failed", fcmId=info.FcmId, ibId=info.IbId, detail = e.InnerException?.Message ?? e.Message }); }
                 }
@@ -1546,12 +1546,12 @@ namespace IxtaLio
                         bool wantFull = string.Equals(Environment.GetEnvironmentVariable("PTR_REPLAY_FULL"), "1", StringComparison.Ordinal);
                         var w1 = ReplayWaiter(accountId); w1.Reset();
                         long c1 = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-                        bool gotAll = false;
+                        bool sentAll = false;
                         if (wantFull) {
                             // Zero start and end are passed for the time range of replayAllOrders.
-                            try { _engine.replayAllOrders(acct, 0, 0, "PTR-Tracker"); gotAll = true; }
+                            try { _engine.replayAllOrders(acct, 0, 0, "PTR-Tracker"); sentAll = true; }
                             catch (Exception e) { _emit("warn", new { message = "replayAllOrders failed", accountId, detail = e.Message }); Console.Error.WriteLine($"[ORDDIAG] replayAllOrders THREW acct={accountId} : " + DescribeEx(e)); }
-                            if (gotAll) {
+                            if (sentAll) {
                                 bool gotReplay = w1.Wait(REPLAY_REPLY_WAIT_MS);
                                 Console.Error.WriteLine($"[ORDDIAG] replayAllOrders reply={(gotReplay?"YES":"TIMEOUT(no callback)")} acct={accountId} ms={DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - c1}");
                             }
@@ -1561,12 +1561,12 @@ namespace IxtaLio
                         // replayHistoricalOrders: gated on wantFull too; date arg is CCYYMMDD.
                         string today = DateTime.Now.ToString("yyyyMMdd");
                         var w2 = ReplayWaiter(accountId); w2.Reset();
-                        bool gotHist = false;
+                        bool sentHist = false;
                         if (wantFull) {
-                            try { _engine.replayHistoricalOrders(acct, today, "PTR-Tracker"); gotHist = true; }
+                            try { _engine.replayHistoricalOrders(acct, today, "PTR-Tracker"); sentHist = true; }
                             catch (Exception e) { _emit("warn", new { message = "replayHistoricalOrders failed", accountId, today, detail = e.Message }); Console.Error.WriteLine($"[ORDDIAG] replayHistoricalOrders THREW acct={accountId} : " + DescribeEx(e)); }
                         }
-                        if (gotHist) { w2.Wait(REPLAY_REPLY_WAIT_MS); }
+                        if (sentHist) { w2.Wait(REPLAY_REPLY_WAIT_MS); }
 
                         _emit("debug", new { kind="order-replay-rpc-done", accountId, tsReady, calls = "replayOpenOrders+replayAllOrders+replayHistoricalOrders", today, totalMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - t0 });
                     } catch (Exception e) {
