@@ -1438,7 +1438,7 @@ namespace IxtaLio
             return true;
         }
 
-        // ─── Plumbing helpers (minimal) ────────────────────────────────────
+        // ─── Plumbing helpers ────────────────────────────────────
         private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, System.Threading.ManualResetEventSlim> _replayWaiters =
             new System.Collections.Concurrent.ConcurrentDictionary<string, System.Threading.ManualResetEventSlim>();
         /// <summary>
