@@ -842,9 +842,9 @@ namespace IxtaLio
             try {
                 var baseT = typeof(RCallbacks);
                 var ourT  = typeof(RCb);
-                var methods = baseT.GetMethods(System.Reflection.BindingFlags.Instance
-                                              | System.Reflection.BindingFlags.Public
-                                              | System.Reflection.BindingFlags.NonPublic)
+                var methods = baseT.GetMethods(BindingFlags.Instance
+                                              | BindingFlags.Public
+                                              | BindingFlags.NonPublic)
                                    .Where(m => m.IsVirtual && !m.IsSpecialName && m.DeclaringType == baseT)
                                    .ToList();
                 var overridden = new List<string>();
@@ -1013,7 +1013,7 @@ namespace IxtaLio
         {
             if (_engine == null || _rc == null) return;
             var enType = _engine.GetType();
-            var candidateMethods = new List<System.Reflection.MethodInfo>();
+            var candidateMethods = new List<MethodInfo>();
             foreach (var m in enType.GetMethods()) {
                 // Names are matched case-insensitively. Every overload with a matching name is
                 // collected.
@@ -1143,7 +1143,7 @@ namespace IxtaLio
             // ms. A route list that answers later than that still fails this order.
             if (string.IsNullOrEmpty(trade)) {
                 try { _engine.listTradeRoutes("PTR-Tracker"); } catch { }
-                System.Threading.Thread.Sleep(150);
+                Thread.Sleep(150);
                 trade = _rc?.LookupTradeRoute(info.FcmId, info.IbId, exchange);
             }
             if (string.IsNullOrEmpty(trade)) {
@@ -1280,7 +1280,7 @@ namespace IxtaLio
                 tradeRoute = _rc?.LookupTradeRoute(info.FcmId, info.IbId, exchange);
                 if (string.IsNullOrEmpty(tradeRoute)) {
                     try { _engine.listTradeRoutes("PTR-Tracker"); } catch { }
-                    System.Threading.Thread.Sleep(150);
+                    Thread.Sleep(150);
                     tradeRoute = _rc?.LookupTradeRoute(info.FcmId, info.IbId, exchange);
                 }
             }
@@ -1439,13 +1439,13 @@ namespace IxtaLio
         }
 
         // ─── Plumbing helpers ────────────────────────────────────
-        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, System.Threading.ManualResetEventSlim> _replayWaiters =
-            new System.Collections.Concurrent.ConcurrentDictionary<string, System.Threading.ManualResetEventSlim>();
+        private static readonly ConcurrentDictionary<string, ManualResetEventSlim> _replayWaiters =
+            new ConcurrentDictionary<string, ManualResetEventSlim>();
         /// <summary>
         /// The waiter table is static, so it outlives a single session. Entries are created on
         /// first use and never removed. A null account id maps to the empty-string key.
         /// </summary>
-        private static System.Threading.ManualResetEventSlim ReplayWaiter(string accountId) => _replayWaiters.GetOrAdd(accountId ?? "", _ => new System.Threading.ManualResetEventSlim(false));
+        private static ManualResetEventSlim ReplayWaiter(string accountId) => _replayWaiters.GetOrAdd(accountId ?? "", _ => new ManualResetEventSlim(false));
         /// <summary>
         /// Only sets a waiter that already exists. A reply for an account no one is waiting on is
         /// ignored, and no entry is created.
@@ -1475,7 +1475,7 @@ namespace IxtaLio
         private static string DescribeEx(Exception ex)
         {
             if (ex == null) return "(null)";
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             sb.Append(ex.GetType().Name).Append(": ").Append(ex.Message);
             try {
                 // RpCode is preferred, with ErrorCode as fallback. If neither exists, only the

@@ -220,7 +220,7 @@ namespace IxtaLio
             // every payload, not only the ones marked on RpcResponse.
             JsonConvert.DefaultSettings = () => new JsonSerializerSettings
             {
-                Converters = new System.Collections.Generic.List<JsonConverter> { new IgnorableJsonConverter() },
+                Converters = new List<JsonConverter> { new IgnorableJsonConverter() },
                 NullValueHandling = NullValueHandling.Ignore,
             };
 
@@ -319,7 +319,7 @@ namespace IxtaLio
                         try
                         {
                             var resultObj = session.Connect(payload);
-                            var jo = Newtonsoft.Json.Linq.JObject.FromObject(resultObj);
+                            var jo = JObject.FromObject(resultObj);
                             jo["sessionId"] = generatedId;
                             return jo;
                         }
@@ -362,7 +362,7 @@ namespace IxtaLio
                             {
                                 if (_sessions.TryGetValue(sid, out var only))
                                 {
-                                    var jo = Newtonsoft.Json.Linq.JObject.FromObject(only.Status());
+                                    var jo = JObject.FromObject(only.Status());
                                     jo["sessionId"] = sid;
                                     return jo;
                                 }
@@ -374,7 +374,7 @@ namespace IxtaLio
                         {
                             var all = _sessions.Select(kv =>
                             {
-                                var jo = Newtonsoft.Json.Linq.JObject.FromObject(kv.Value.Status());
+                                var jo = JObject.FromObject(kv.Value.Status());
                                 jo["sessionId"] = kv.Key;
                                 return (object)jo;
                             }).ToArray();
