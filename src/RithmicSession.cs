@@ -643,7 +643,7 @@ namespace IxtaLio
             return new
             {
                 loggedIn = true,
-                plantsLoggedIn = new[] { _rc.LoggedIntoMd ? "MD" : null, _rc.LoggedIntoTs ? "TS" : null }.Where(s => s != null).ToArray(),
+                plantsLoggedIn = PlantsLoggedIn(),
                 accounts = Accounts,
             };
         }
@@ -678,14 +678,19 @@ namespace IxtaLio
                 return new
                 {
                     loggedIn = IsConnected,
-                    plantsLoggedIn = _rc == null ? Array.Empty<string>() : new[]
-                    {
-                        _rc.LoggedIntoMd ? "MD" : null,
-                        _rc.LoggedIntoTs ? "TS" : null,
-                    }.Where(s => s != null).ToArray(),
+                    plantsLoggedIn = PlantsLoggedIn(),
                     accounts = Accounts,
                 };
             }
+        }
+
+        private string[] PlantsLoggedIn()
+        {
+            return _rc == null ? Array.Empty<string>() : new[]
+            {
+                _rc.LoggedIntoMd ? "MD" : null,
+                _rc.LoggedIntoTs ? "TS" : null,
+            }.Where(s => s != null).ToArray();
         }
 
         /// <summary>
